@@ -12,7 +12,6 @@ using HatLib.Tools;
 using System;
 using System.Collections.Generic;
 using Unity.Netcode;
-using Unity.Netcode.Components;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.Rendering.HighDefinition;
@@ -34,6 +33,7 @@ public partial class DrawableWhiteboard : NetworkBehaviour
     RayDistance = 10f;
 
   private const int
+    LegacyToolSaveSize = 5, // 3 bytes colour, brush and eraser sizes, no radius step
     ToolSaveSize = 6; // 3 bytes colour, 3 brush sizes
 
   /// <summary>
@@ -610,21 +610,37 @@ public partial class DrawableWhiteboard : NetworkBehaviour
       Log.Error("Whiteboard could not find the save");
       return;
     }
-    // Tool bytes must number six, with radii between 10 and 200 tenths (1.0 to 20.0) and a step
-    // from 1 tenth up to the maximum radius. Bad tool bytes are only logged, and the points still
-    // load.
-    if (save.TryGet(ToolSaveKey, out byte[] toolData) && toolData != null && (toolData.Length != ToolSaveSize ||
+    // Board and tool data found in the current contract move into the save, each only when the
+    // save lacks it.
+    var contract = DawnLib.GetCurrentContract();
+    byte[] contractData = null, contractToolData = null;
+    bool moveData = !save.Has(SaveKey) && contract != null && contract.TryGet(SaveKey, out contractData),
+      moveToolData = !save.Has(ToolSaveKey) && contract != null && contract.TryGet(ToolSaveKey, out contractToolData);
+    if (moveData || moveToolData)
+    {
+      using (save.CreateEditContext())
+      {
+        if (moveData) save.Set(SaveKey, contractData);
+        if (moveToolData) save.Set(ToolSaveKey, contractToolData);
+      }
+    }
+    // Tool bytes must number six, or five in the older save without a step, with radii between 10
+    // and 200 tenths (1.0 to 20.0) and a step from 1 tenth up to the maximum radius. Bad tool
+    // bytes are only logged, and the points still load.
+    if (save.TryGet(ToolSaveKey, out byte[] toolData) && toolData != null &&
+      (toolData.Length != ToolSaveSize && toolData.Length != LegacyToolSaveSize ||
       toolData[3] < 10 || toolData[3] > 200 ||
       toolData[4] < 10 || toolData[4] > 200 ||
-      toolData[5] < 1 ||
-      toolData[5] > Mathf.RoundToInt(HUDSettings.maximumBrushRadius * RayDistance)))
+      toolData.Length == ToolSaveSize && (toolData[5] < 1 ||
+      toolData[5] > Mathf.RoundToInt(HUDSettings.maximumBrushRadius * RayDistance))))
       Log.Error("Whiteboard tool save is invalid");
     else if (toolData != null)
     {
       lastSelectedColour.Value = (uint)toolData[0] << 16 | (uint)toolData[1] << 8 | toolData[2];
       lastSelectedBrushRadius.Value = toolData[3];
       lastSelectedEraserRadius.Value = toolData[4];
-      lastSelectedRadiusStep.Value = toolData[5];
+      // The older save has no step, so the configured one stays.
+      if (toolData.Length == ToolSaveSize) lastSelectedRadiusStep.Value = toolData[5];
     }
     if (!save.TryGet(SaveKey, out byte[] data) || data == null || data.Length == 0)
     {
@@ -746,6 +762,25 @@ public partial class DrawableWhiteboard : NetworkBehaviour
     saveDirty = true;
     // Clearing the drawer last makes DrawerChanged re-enable the prompt on every client.
     drawerClientId.Value = NoDrawer;
+  }
+
+  [Rpc(SendTo.Server)]
+  private void SendPointRpc(WhiteboardPoint point, bool newAction, RpcParams rpcParams = default)
+  {
+    var networkManager = NetworkManager;
+    if (networkManager == null || !networkManager.IsListening) return;
+    // Only the drawer's points count, and only those that the save check would load again.
+    if (drawerClientId.Value != rpcParams.Receive.SenderClientId || !point.HasValidSaveValues) return;
+    if (points.Count >= pointBudget)
+    {
+      // Logged once until a clear or undo makes room again.
+      if (!pointLimitLogged) Log.Warn("Whiteboard point budget is full");
+      pointLimitLogged = true;
+      return;
+    }
+    // The first point after a press begins a new action, which one undo removes as a whole.
+    if (newAction) undoStarts.Add(points.Count);
+    points.Add(point);
   }
 
   [Rpc(SendTo.Server)]
