@@ -67,7 +67,7 @@ public static class GameWorld
     hudObject.SetActive(true);
 
     Players = new PlayerControllerB[3];
-    Vector3[] places = [new(0f, 0f, -1.5f), new(1f, 0f, -1.5f), new(0f, 0f, -20f)];
+    Vector3[] places = [new(0.3f, 0f, -1.6f), new(1f, 0f, -1.5f), new(0f, 0f, -20f)];
     for (int i = 0; i < Players.Length; i++)
     {
       var playerObject = new GameObject("Player" + i);

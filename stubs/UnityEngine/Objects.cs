@@ -236,7 +236,7 @@ namespace UnityEngine
   /// </summary>
   public static class EngineLoop
   {
-    public const float FrameTime = 1f / 60f;
+    public const float FrameTime = 0.02f;
     internal static readonly List<GameObject> objects = new();
     private static readonly Dictionary<(Type, string), MethodInfo> messages = new();
 
