@@ -77,7 +77,7 @@ public class CommandRunner
           foreach (var key in keys) key.SetPressed(true);
           EngineLoop.Frame();
           foreach (var key in keys) key.SetPressed(false);
-          return;
+          break;
         case "frames":
           for (int i = 1; i < int.Parse(words[1]); i++) EngineLoop.Frame();
           break;

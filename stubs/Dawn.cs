@@ -32,7 +32,6 @@ namespace Dawn
     {
     }
 
-    public static NamespacedKey<T> From(string @namespace, string key) => new(@namespace, key);
     public static NamespacedKey<T> Vanilla(string key) => new("lethal_company", key);
   }
 
