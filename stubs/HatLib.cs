@@ -48,7 +48,7 @@ namespace HatLib.Tools
       result = default;
       if (!registry.TryGetValue(key, out T info)) return false;
       result = selector(info);
-      return result != null;
+      return true;
     }
   }
 }
