@@ -59,14 +59,12 @@ namespace Unity.Netcode
   public class NetworkObject : MonoBehaviour
   {
     public ulong OwnerClientId { get; private set; }
-    public bool IsSpawned { get; private set; }
 
     public void Spawn() => SpawnWithOwnership(NetworkManager.Singleton.LocalClientId);
 
     public void SpawnWithOwnership(ulong clientId)
     {
       OwnerClientId = clientId;
-      IsSpawned = true;
       foreach (var behaviour in GetComponentsInChildren<NetworkBehaviour>(true))
       {
         behaviour.IsSpawned = true;
@@ -81,7 +79,6 @@ namespace Unity.Netcode
         behaviour.OnNetworkDespawn();
         behaviour.IsSpawned = false;
       }
-      IsSpawned = false;
     }
   }
 
@@ -191,7 +188,6 @@ namespace Unity.Netcode
 
   public interface IReaderWriter
   {
-    bool IsReader { get; }
     void SerializeValue<TValue>(ref TValue value) where TValue : unmanaged;
   }
 
@@ -199,7 +195,6 @@ namespace Unity.Netcode
   {
     private readonly Stream stream;
     public BufferSerializerWriter(Stream stream) => this.stream = stream;
-    public bool IsReader => false;
     public void SerializeValue<TValue>(ref TValue value) where TValue : unmanaged => stream.Write(MemoryMarshal.AsBytes(MemoryMarshal.CreateSpan(ref value, 1)));
   }
 
@@ -207,7 +202,6 @@ namespace Unity.Netcode
   {
     private readonly Stream stream;
     public BufferSerializerReader(Stream stream) => this.stream = stream;
-    public bool IsReader => true;
     public void SerializeValue<TValue>(ref TValue value) where TValue : unmanaged => stream.ReadExactly(MemoryMarshal.AsBytes(MemoryMarshal.CreateSpan(ref value, 1)));
   }
 
@@ -215,7 +209,6 @@ namespace Unity.Netcode
   {
     private readonly TReaderWriter implementation;
     public BufferSerializer(TReaderWriter implementation) => this.implementation = implementation;
-    public bool IsReader => implementation.IsReader;
     public void SerializeValue<TValue>(ref TValue value) where TValue : unmanaged => implementation.SerializeValue(ref value);
   }
 

@@ -43,7 +43,6 @@ namespace UnityEngine
     public void SetColor(int id, Color value) => properties[id] = value;
     public void SetFloat(int id, float value) => properties[id] = value;
     public Color GetColor(int id) => properties.TryGetValue(id, out var value) ? (Color)value : default;
-    public Texture GetTexture(int id) => properties.TryGetValue(id, out var value) ? (Texture)value : null;
 
     /// <summary>
     /// Makes this material's pass the one GL draws with; false for a pass the material lacks.
