@@ -74,9 +74,7 @@ public class CommandRunner
           return;
         case "key":
           var keys = words[1].Split('+').Select(k => (ButtonControl)typeof(Keyboard).GetField(k + "Key").GetValue(Keyboard.current)).ToArray();
-          foreach (var key in keys) key.SetPressed(true);
-          EngineLoop.Frame();
-          foreach (var key in keys) key.SetPressed(false);
+          Tap(keys);
           break;
         case "frames":
           for (int i = 1; i < int.Parse(words[1]); i++) EngineLoop.Frame();
@@ -84,9 +82,7 @@ public class CommandRunner
         case "click":
           var target = GameObject.Find(words[1]) ?? throw new ArgumentException($"no active object '{words[1]}'");
           mouse.position.SetValue(target.transform.position);
-          mouse.leftButton.SetPressed(true);
-          EngineLoop.Frame();
-          mouse.leftButton.SetPressed(false);
+          Tap(mouse.leftButton);
           break;
         case "type":
           Keyboard.current.Type(command[5..].Trim());
@@ -121,6 +117,16 @@ public class CommandRunner
     {
       Console.WriteLine($"error: {command}: {e.Message}");
     }
+  }
+
+  /// <summary>
+  /// Presses the buttons for one frame; the release frame follows the command.
+  /// </summary>
+  private static void Tap(params ButtonControl[] buttons)
+  {
+    foreach (var button in buttons) button.SetPressed(true);
+    EngineLoop.Frame();
+    foreach (var button in buttons) button.SetPressed(false);
   }
 
   /// <summary>
