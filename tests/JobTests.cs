@@ -49,6 +49,8 @@ public class JobTests
     {
       Assert.Contains("Whiteboard could not find the vanilla shower prefab", s.Output);
       Assert.False(s.Board.enabled);
+      s.Run("use");
+      Assert.StartsWith("drawer=none", s.Print());
     }
   }
 
@@ -223,6 +225,10 @@ public class JobTests
     s.Run("use");
     Assert.Contains("Brush: 3.1 px", s.Print());
     Assert.Equal(new Color32(0, 0, 0, 255), s.PixelAt(s.LastPoint));
+    s.Stroke(600, 680);
+    s.Run("save");
+    s.Start();
+    Assert.Equal(6, s.Points);
   }
 
   [Fact]

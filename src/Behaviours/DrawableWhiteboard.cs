@@ -223,9 +223,9 @@ public partial class DrawableWhiteboard : NetworkBehaviour
 
   public void UseWhiteboard(PlayerControllerB player)
   {
-    // Only the local, living player can ask, and only while the board is free; the server repeats
-    // the free check, since two clients can ask at once.
-    if (!IsSpawned || drawerClientId.Value != NoDrawer ||
+    // Only the local, living player can ask, and only while the board is enabled and free; the
+    // server repeats the free check, since two clients can ask at once.
+    if (!enabled || !IsSpawned || drawerClientId.Value != NoDrawer ||
         player == null || player != GameNetworkManager.Instance.localPlayerController || player.isPlayerDead)
       return;
     RequestBoardRpc();
@@ -682,7 +682,7 @@ public partial class DrawableWhiteboard : NetworkBehaviour
 
   internal void WriteBoardSave(PersistentDataContainer _ = null)
   {
-    // Nothing is written unless a clear, undo or release has marked the board dirty.
+    // Nothing is written unless a point, clear, undo or release has marked the board dirty.
     if (!saveDirty) return;
     var save = DawnLib.GetCurrentSave();
     if (save == null)
@@ -781,6 +781,7 @@ public partial class DrawableWhiteboard : NetworkBehaviour
     // The first point after a press begins a new action, which one undo removes as a whole.
     if (newAction) undoStarts.Add(points.Count);
     points.Add(point);
+    saveDirty = true;
   }
 
   [Rpc(SendTo.Server)]
