@@ -57,7 +57,7 @@ internal static class Patches
 
     [HarmonyPatch(typeof(PlayerControllerB), nameof(PlayerControllerB.SetHoverTipAndCurrentInteractTrigger))]
     [HarmonyPostfix]
-    static void SetHoverTipAndCurrentInteractTriggerPrefix(PlayerControllerB __instance)
+    static void SetHoverTipAndCurrentInteractTriggerPostfix(PlayerControllerB __instance)
     {
         if (__instance == GameNetworkManager.Instance.localPlayerController
             && Behaviours.DrawableWhiteboard.Instance != null
