@@ -382,13 +382,12 @@ public partial class DrawableWhiteboard : NetworkBehaviour
       return;
     }
     SetMarkerAudio(drawing && !EraserSelected);
-    // Flag bit 2 marks an erase point; bit 1 is added below for a stroke start.
-    byte pointFlags = (byte)(EraserSelected ? 2 : 0); // erase flag
+    // The eraser flag marks an erase point; the stroke start flag is added below.
     // u and v are stored as ushort fractions (u=0.5 gives 32768), and the radius is in tenths.
     var point = new WhiteboardPoint(
       (ushort)Mathf.RoundToInt(u * ushort.MaxValue),
       (ushort)Mathf.RoundToInt(v * ushort.MaxValue),
-      pointFlags,
+      EraserSelected ? WhiteboardPoint.EraserFlag : (byte)0,
       (byte)Mathf.RoundToInt(SelectedBrushColour.r * 255f),
       (byte)Mathf.RoundToInt(SelectedBrushColour.g * 255f),
       (byte)Mathf.RoundToInt(SelectedBrushColour.b * 255f),
@@ -412,7 +411,7 @@ public partial class DrawableWhiteboard : NetworkBehaviour
     }
     if (shouldSendPoint)
     {
-      if (startingStroke) point.Flags |= 1; // stroke start flag
+      if (startingStroke) point.Flags |= WhiteboardPoint.StrokeStartFlag;
       // Draws locally first, joining to the previous point only when continuing a stroke; if the
       // local draw fails, the point is neither kept nor sent.
       if (!drawingSurface.DrawLocal(point, lastMousePoint, !startingStroke && hasMousePoint))
@@ -629,8 +628,8 @@ public partial class DrawableWhiteboard : NetworkBehaviour
     // bytes are only logged, and the points still load.
     if (save.TryGet(ToolSaveKey, out byte[] toolData) && toolData != null &&
       (toolData.Length != ToolSaveSize && toolData.Length != LegacyToolSaveSize ||
-      toolData[3] < 10 || toolData[3] > 200 ||
-      toolData[4] < 10 || toolData[4] > 200 ||
+      toolData[3] < WhiteboardPoint.MinimumRadiusTenths || toolData[3] > WhiteboardPoint.MaximumRadiusTenths ||
+      toolData[4] < WhiteboardPoint.MinimumRadiusTenths || toolData[4] > WhiteboardPoint.MaximumRadiusTenths ||
       toolData.Length == ToolSaveSize && (toolData[5] < 1 ||
       toolData[5] > Mathf.RoundToInt(HUDSettings.maximumBrushRadius * RayDistance))))
       Log.Error("Whiteboard tool save is invalid");
@@ -650,15 +649,15 @@ public partial class DrawableWhiteboard : NetworkBehaviour
     }
     // Each saved point takes 9 bytes, so any other length means the data is corrupt and the
     // current points stay.
-    if (data.Length % 9 != 0)
+    if (data.Length % WhiteboardPoint.SaveSize != 0)
     {
       Log.Error("Whiteboard save has a bad point list");
       return;
     }
-    int savedPointCount = data.Length / 9;
+    int savedPointCount = data.Length / WhiteboardPoint.SaveSize;
     // 49152 is the largest budget (48K). This cap holds whatever budget is configured, so a
     // smaller budget can still load a bigger save.
-    if (savedPointCount > 49152)
+    if (savedPointCount > (int)WhiteboardPointBudget.Points48K)
     {
       Log.Error("Whiteboard save is over the point limit");
       return;
@@ -667,13 +666,13 @@ public partial class DrawableWhiteboard : NetworkBehaviour
     // untouched.
     for (int i = 0; i < savedPointCount; i++)
     {
-      if (WhiteboardPoint.ReadBytes(data, i * 9).HasValidSaveValues) continue;
+      if (WhiteboardPoint.ReadBytes(data, i * WhiteboardPoint.SaveSize).HasValidSaveValues) continue;
       Log.Error("Whiteboard save has a bad point list");
       return;
     }
     points.Clear();
     for (int i = 0; i < savedPointCount; i++)
-      points.Add(WhiteboardPoint.ReadBytes(data, i * 9));
+      points.Add(WhiteboardPoint.ReadBytes(data, i * WhiteboardPoint.SaveSize));
     saveDirty = false;
     // A save that fills the budget counts as already logged at the limit.
     pointLimitLogged = savedPointCount >= pointBudget;
@@ -690,11 +689,11 @@ public partial class DrawableWhiteboard : NetworkBehaviour
       Log.Error("Whiteboard could not find the save");
       return;
     }
-    var data = new byte[points.Count * 9];
+    var data = new byte[points.Count * WhiteboardPoint.SaveSize];
     uint colour = lastSelectedColour.Value;
     var toolData = new[] { (byte)(colour >> 16), (byte)(colour >> 8), (byte)colour, lastSelectedBrushRadius.Value,
       lastSelectedEraserRadius.Value, lastSelectedRadiusStep.Value };
-    for (int i = 0; i < points.Count; i++) points[i].WriteBytes(data, i * 9);
+    for (int i = 0; i < points.Count; i++) points[i].WriteBytes(data, i * WhiteboardPoint.SaveSize);
     // Points and tool settings are written in one edit context.
     using (save.CreateEditContext())
     {
@@ -748,10 +747,10 @@ public partial class DrawableWhiteboard : NetworkBehaviour
     // Only the current drawer can release the board, and a stale or duplicate release is ignored.
     if (drawerClientId.Value != rpcParams.Receive.SenderClientId) return;
     // The same ranges as the save check, so stored tool values always pass validation when loaded.
-    if (brushRadiusTenths < 10 ||
-        brushRadiusTenths > 200 ||
-        eraserRadiusTenths < 10 ||
-        eraserRadiusTenths > 200 ||
+    if (brushRadiusTenths < WhiteboardPoint.MinimumRadiusTenths ||
+        brushRadiusTenths > WhiteboardPoint.MaximumRadiusTenths ||
+        eraserRadiusTenths < WhiteboardPoint.MinimumRadiusTenths ||
+        eraserRadiusTenths > WhiteboardPoint.MaximumRadiusTenths ||
         radiusStepTenths < 1 ||
         radiusStepTenths > Mathf.RoundToInt(HUDSettings.maximumBrushRadius * RayDistance)) return;
     // Keeps only the low 24 bits so the value stays 0xRRGGBB.

@@ -245,6 +245,6 @@ internal class WhiteboardDrawingSurface {
   }
 
   private static Vector2 PointUv(WhiteboardPoint point) {
-    return new Vector2(point.X / 65535f, point.Y / 65535f);
+    return new Vector2(point.X / (float)ushort.MaxValue, point.Y / (float)ushort.MaxValue);
   }
 }
