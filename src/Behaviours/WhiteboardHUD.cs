@@ -117,8 +117,7 @@ public class WhiteboardHUD : MonoBehaviour {
     simpleToolCursors = ConfigManager.SimpleToolCursors.Value;
     pointerData = new PointerEventData(EventSystem.current);
     TMP_FontAsset gameFont = HUDManager.Instance.controlTipLines[0].font;
-    var texts = GetComponentsInChildren<TextMeshProUGUI>(true);
-    foreach (TextMeshProUGUI text in texts) {
+    foreach (TextMeshProUGUI text in GetComponentsInChildren<TextMeshProUGUI>(true)) {
       text.font = gameFont;
       text.fontSharedMaterial = gameFont.material;
       if (text.name == "TooltipText")

@@ -53,11 +53,9 @@ internal struct WhiteboardPoint : INetworkSerializable, IEquatable<WhiteboardPoi
         get
         {
             // Any bit outside the mask rejects the point: Flags 4 fails, while 3 passes.
-            bool hasValidFlags = (Flags & ~PointFlags) == 0;
-            if (!hasValidFlags) return false;
-            byte radiusTenths = RadiusTenths;
+            if ((Flags & ~PointFlags) != 0) return false;
             // Inclusive range, so 10 and 200 pass while 9 and 201 fail.
-            return radiusTenths >= MinimumRadiusTenths && radiusTenths <= MaximumRadiusTenths;
+            return RadiusTenths >= MinimumRadiusTenths && RadiusTenths <= MaximumRadiusTenths;
         }
     }
 

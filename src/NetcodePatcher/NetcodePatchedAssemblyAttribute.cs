@@ -8,9 +8,5 @@ namespace DrawableWhiteboard.NetcodePatcher
     [AttributeUsage(AttributeTargets.Module)]
     internal class NetcodePatchedAssemblyAttribute : Attribute
     {
-#nullable enable
-        public NetcodePatchedAssemblyAttribute()
-        {
-        }
     }
 }
