@@ -351,10 +351,10 @@ public partial class DrawableWhiteboard : NetworkBehaviour
       EndStroke();
       return;
     }
-    var local3 = drawingCollider.transform.InverseTransformPoint(hit.point);
+    var localHitPoint = drawingCollider.transform.InverseTransformPoint(hit.point);
     // The collider's local x and z span the drawing plane, and its centre offset is removed so
     // that 0 is the middle.
-    float localX = local3.x - drawingCollider.center.x, localY = local3.z - drawingCollider.center.z;
+    float localX = localHitPoint.x - drawingCollider.center.x, localY = localHitPoint.z - drawingCollider.center.z;
     float halfWidth = drawingCollider.size.x * .5f, halfHeight = drawingCollider.size.z * .5f;
     if (Mathf.Abs(localX) > halfWidth || Mathf.Abs(localY) > halfHeight)
     {
@@ -394,17 +394,17 @@ public partial class DrawableWhiteboard : NetworkBehaviour
       (byte)Mathf.RoundToInt(SelectedToolRadius * RayDistance));
     // Converts the ushort delta to texture pixels: a 192-unit change on a 1024-wide texture is
     // about 3 px.
-    float pointX = (point.X - lastMousePoint.X) / (float)ushort.MaxValue * drawingSurface.Width,
-      pointY = (point.Y - lastMousePoint.Y) / (float)ushort.MaxValue * drawingSurface.Height;
-    float pointDistance = pointX * pointX + pointY * pointY; // squared avoids a sqrt in the input poll
+    float pixelDeltaX = (point.X - lastMousePoint.X) / (float)ushort.MaxValue * drawingSurface.Width,
+      pixelDeltaY = (point.Y - lastMousePoint.Y) / (float)ushort.MaxValue * drawingSurface.Height;
+    float squaredPixelDistance = pixelDeltaX * pixelDeltaX + pixelDeltaY * pixelDeltaY; // squared avoids a sqrt in the input poll
     bool startingStroke = newStroke || !hasMousePoint;
     // After the first point of a stroke, a point is sent only if 1/PointRate has passed and it has
     // moved at least 3 px (squared distance 9).
     bool shouldSendPoint = drawing &&
-      (startingStroke || (Time.unscaledTime >= nextPointTime && pointDistance >= MinimumPointPixels * MinimumPointPixels));
+      (startingStroke || (Time.unscaledTime >= nextPointTime && squaredPixelDistance >= MinimumPointPixels * MinimumPointPixels));
     // On release, a last point that moved at least 1 px is sent despite the rate limit, so the
     // stroke ends where the button went up.
-    if (releasedDrawStroke && hasMousePoint && pointDistance >= 1f)
+    if (releasedDrawStroke && hasMousePoint && squaredPixelDistance >= 1f)
     {
       shouldSendPoint = true;
       startingStroke = false;

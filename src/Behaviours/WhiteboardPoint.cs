@@ -22,7 +22,7 @@ internal struct WhiteboardPoint : INetworkSerializable, IEquatable<WhiteboardPoi
     /// <summary>
     /// Mask of every known flag bit, value 3.
     /// </summary>
-    internal const byte PointFlags = StrokeStartFlag | EraserFlag;
+    internal const byte KnownFlags = StrokeStartFlag | EraserFlag;
     internal const byte MinimumRadiusTenths = 10;
     internal const byte MaximumRadiusTenths = 200;
 
@@ -53,7 +53,7 @@ internal struct WhiteboardPoint : INetworkSerializable, IEquatable<WhiteboardPoi
         get
         {
             // Any bit outside the mask rejects the point: Flags 4 fails, while 3 passes.
-            if ((Flags & ~PointFlags) != 0) return false;
+            if ((Flags & ~KnownFlags) != 0) return false;
             // Inclusive range, so 10 and 200 pass while 9 and 201 fail.
             return RadiusTenths >= MinimumRadiusTenths && RadiusTenths <= MaximumRadiusTenths;
         }
