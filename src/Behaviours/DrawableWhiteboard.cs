@@ -19,7 +19,7 @@ using UnityEngine.UI;
 
 namespace DrawableWhiteboard.Behaviours;
 
-public partial class DrawableWhiteboard : NetworkBehaviour
+public class DrawableWhiteboard : NetworkBehaviour
 {
   #region Variables & Constants
   /// <summary>
